@@ -80,9 +80,7 @@ namespace USBPort
         /// <returns></returns>
         public string[] GetPults()
         {
-            // Sized by the number of ports, not consoles. Slots beyond the consoles found stay
-            // null.
-            string[] res = new string[ports.Count];
+            string[] res = new string[_pult2Port.Count];
             int i = 0;
             foreach (var item in _pult2Port)
             {
@@ -203,17 +201,18 @@ namespace USBPort
             DateTime startTime = DateTime.Now;
             try
             {
-                // Polls every 10 ms for up to 3 s. Waiting ends at the first thread that has
-                // finished, whether or not that thread found the device.
+                // Polls every 10 ms for up to 3 s. Waiting ends when a thread has found the device
+                // or every thread has finished.
                 while (DateTime.Now - startTime < TimeSpan.FromMilliseconds(3000))
                 {
-                    bool bFind = false;
+                    bool bFind = true;
                     foreach (var thread in threads)
                     {
-                        if (!thread.Key.IsAlive)
+                        if (thread.Key.IsAlive)
+                            bFind = false;
+                        else if (thread.Value.pultName != "")
                         {
-                            if (thread.Value.pultName != "")
-                                pultName = thread.Value.pultName;
+                            pultName = thread.Value.pultName;
                             bFind = true;
                             break;
                         }
@@ -665,9 +664,8 @@ namespace USBPort
             //Проверка корректности определения ответа
             if (sbBuf.Length == 0)
                 throw new USBException("Error Length = 0");
-            // NSIG captures exactly three characters after "Nsig=". A reply of "Nsig=4.98"
-            // therefore parses as 4.9.
-            Regex r = new Regex(@"(?<NUMBER>.{17})..(?<NUMPOS>.{4}).MODE=(?<REGIM>.*)\sNsig=(?<NSIG>.{3})");
+            // NSIG takes the whole value after "Nsig=", e.g. 4.98.
+            Regex r = new Regex(@"(?<NUMBER>.{17})..(?<NUMPOS>.{4}).MODE=(?<REGIM>.*)\sNsig=(?<NSIG>[\d.]+)");
             Match m = r.Match(sbBuf);
             if (!m.Success)
                 throw new USBException("Error: Incorrect answer");
@@ -1121,11 +1119,12 @@ namespace USBPort
         public void SetRequest(string PultNum, bool bOn)
         {
             string sbBuf;
-            // This path never wraps the counter, unlike the other senders.
             if (!bOn)
                 sbBuf = string.Format("PM_Pult#FFFF ${0,4:X4} PULT_REQUEST_OFF CRC=", NumPos++);
             else
                 sbBuf = string.Format("PM_Pult#FFFF ${0,4:X4} PULT_REQUEST_ON CRC=", NumPos++);
+            if (NumPos == MaxVal)
+                NumPos = 0;
             sbBuf = SendData(sbBuf, GetPortByPult(PultNum)).ToLower();
             //Проверка корректности определения ответа
             if (sbBuf.Length == 0)
