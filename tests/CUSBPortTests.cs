@@ -166,7 +166,7 @@ namespace USBPort.Tests
             DateTime set = new DateTime(2025, 6, 1, 12, 34, 0), got;
             Assert.True(usb.SetDevTime(Device.Dev34, set));
             Assert.True(usb.GetDevTime(Device.Dev34, out got));
-            Assert.Equal(set, got.AddSeconds(-got.Second));
+            Assert.Equal(set, got);
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace PultStub
         public string Number, Unit, Alarm, Mode = "search_gn";
         public double Dose, Sigma;
         public int Ratio, Battery, HistTime, NextBlock;
-        public long ClockShift;   // minutes from the machine's clock to the monitor's
+        public long ClockShift;   // ticks from the machine's clock to the monitor's
         public List<byte> History = new List<byte>();
     }
 
@@ -267,11 +267,11 @@ namespace PultStub
                 return (m.Mode = lc).ToUpper();
             if (lc.StartsWith("set_enter_time time="))
             {
-                m.ClockShift = long.Parse(value, NumberStyles.AllowHexSpecifier) - Minutes(DateTime.Now);
+                m.ClockShift = Epoch + long.Parse(value, NumberStyles.AllowHexSpecifier) * 600000000L - DateTime.Now.ToFileTime();
                 return "SET_ENTER_TIME";
             }
             if (lc == "read_enter_time")
-                return "READ_ENTER_TIME Time=" + (Minutes(DateTime.Now) + m.ClockShift).ToString("X6");
+                return "READ_ENTER_TIME Time=" + Minutes(DateTime.Now.AddTicks(m.ClockShift)).ToString("X6");
             if (lc.StartsWith("set_hist_time_f time=") || lc.StartsWith("set_hist_time time="))
             {
                 m.HistTime = int.Parse(value, NumberStyles.AllowHexSpecifier);
