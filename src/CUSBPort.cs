@@ -15,8 +15,8 @@ namespace USBPort
     public class CUSBPort
     {
         /// <summary>
-        /// Guards the constructor only. The static instance and port list it sets are shared by
-        /// every object of this class.
+        /// Guards the constructor and the search threads' counter. The static instance and port
+        /// list the constructor sets are shared by every object of this class.
         /// </summary>
         private static readonly object lock_obj = new object();
         private static CUSBPort instance = null;
@@ -55,7 +55,7 @@ namespace USBPort
                 ports = new List<SerialPort>();
                 List<string> ports_names = new List<string>();
                 if (string.IsNullOrEmpty(sports))
-                    ports_names.AddRange(PortDetect.GetPorts());
+                    ports_names.AddRange(PortDetect.GetPorts() ?? new string[0]);
                 else
                     ports_names.AddRange(sports.Split(';'));
                 foreach (string port in ports_names)
@@ -103,12 +103,12 @@ namespace USBPort
         /// </summary>
         ~CUSBPort()
         {
-            if (null != ports)
-                foreach (SerialPort p in ports)
-                {
-                    if (p.IsOpen)
-                        p.Close();
-                }
+            // Only this object's consoles' ports: the static list may be a newer instance's.
+            foreach (SerialPort p in _pult2Port.Values)
+            {
+                if (p.IsOpen)
+                    p.Close();
+            }
         }
         /// <summary>
         /// Лучшим порт для отправки запроса устройству по имени пульта определенному в методе GetPultNames
@@ -159,8 +159,8 @@ namespace USBPort
         public void SetPultByPager(Dictionary<string, string> pagers)
         {
             // Stores the caller's dictionary itself, so later FindDevice results are written into
-            // it. It replaces the map of the static instance, which may not be this object.
-            instance._dev2Pult = pagers;
+            // it.
+            _dev2Pult = pagers;
         }
 
         /// <summary>
@@ -257,11 +257,14 @@ namespace USBPort
 
             try
             {
-                // The shared counter is incremented here from several threads without the
-                // constructor lock.
-                string mesg = String.Format("{0} ${1,4:X4} get_sigma_g CRC=", ps.devNum.ToUpper(), instance.NumPos++);
-                if (instance.NumPos == MaxVal)
-                    instance.NumPos = 0;
+                // The shared counter is incremented here from several threads, under lock_obj.
+                string mesg;
+                lock (lock_obj)
+                {
+                    mesg = String.Format("{0} ${1,4:X4} get_sigma_g CRC=", ps.devNum.ToUpper(), instance.NumPos++);
+                    if (instance.NumPos == MaxVal)
+                        instance.NumPos = 0;
+                }
                 mesg = instance.SendData(mesg, ps.port.Value);
                 // Any non-empty reply counts as presence. SendData throws on replies containing
                 // ERROR, and the catch below turns that into "not found".
@@ -633,7 +636,7 @@ namespace USBPort
             //AD5F$FFFE put_sigma_g Nsig=4.98 CRC=FFE3  - запрос 
             //FF AD57$0042 PUT_SIGMA_G AD57$0002 PUT_SIGMA_G Nsig=4.98  CRC=FF79 - ответ
             //монитор  тек ущий счетчик сообщения 2 байта hex  hex(ьекущий счетчик- 1)
-            string sbBuf = String.Format("{0} ${1,4:X4} put_sigma_g Nsig={2,2:f2} CRC=", DevNum.ToUpper(), NumPos++, wInt);
+            string sbBuf = String.Format(CultureInfo.InvariantCulture, "{0} ${1,4:X4} put_sigma_g Nsig={2,2:f2} CRC=", DevNum.ToUpper(), NumPos++, wInt);
             if (NumPos == MaxVal)
                 NumPos = 0;
             sbBuf = SendData(sbBuf, GetPortByDev(DevNum));
@@ -845,7 +848,7 @@ namespace USBPort
                 // Разбиваем на отдельные числа
                 char[] delimiterChars = { ' ', ',', '.', ':', '\t' };
                 string[] words;
-                words = sbBuf.Split(delimiterChars);
+                words = sbBuf.Split(delimiterChars, StringSplitOptions.RemoveEmptyEntries);
                 int iWords = words.Length;
                 uint i;
                 //Проверка номера блока истории
@@ -857,8 +860,7 @@ namespace USBPort
                 {
                     try
                     {
-                        // Words that are not hex, including empty pieces left by adjacent
-                        // delimiters, count as 0.
+                        // Words that are not hex count as 0.
                         i = (uint)uint.Parse(words[j], NumberStyles.AllowHexSpecifier);
                     }
                     catch (Exception)
@@ -931,7 +933,7 @@ namespace USBPort
             // ## ID$NUM_POS MODE=INFO BDG=FFFF CPS~97 DER=uSv/h~80% CRC=8k8ou ответ хорошо читается
             //шаблонов разбиения "строка статусов"
             //"~11", в потоке не пробелы - ":", 
-            Regex r = new Regex(@"(?<NUMBER>.{17})..(?<NUMPOS>.{4}).MODE=(?<REGIM>.*)\sBDG=(?<BDG>\d{4})CPS~(?<CPS>\d{2})..DER=(?<DER>.*)(?<Razm>(uSv/h|uR/h))~(?<PERC>\d{2})%*");
+            Regex r = new Regex(@"(?<NUMBER>.{17})..(?<NUMPOS>.{4}).MODE=(?<REGIM>.*)\sBDG=(?<BDG>[\dA-Fa-f]{4})\s*CPS~(?<CPS>\d{2}).{1,2}DER=(?<DER>.*)(?<Razm>(uSv/h|uR/h))~(?<PERC>\d{2})%*");
             Match m = r.Match(sbBuf);
             bool bIsRh;
             if (m.Success)
@@ -1161,8 +1163,10 @@ namespace USBPort
                     if (sbBuf.ToLower().IndexOf("error") >= 0)
                         throw new USBException("USB Respond Error");
                     //складывавает имя пульта
-                    v = sbBuf.ToLower().IndexOf("pult_name=") + 10;
-                    key = "PM_Pult#" + sbBuf.Substring(v, 4);
+                    v = sbBuf.ToLower().IndexOf("pult_name=");
+                    if (v < 0)
+                        throw new USBException("USB Respond Error");
+                    key = "PM_Pult#" + sbBuf.Substring(v + 10, 4);
                     _pult2Port[key] = p;
                 }
                 catch (Exception )
@@ -1193,8 +1197,10 @@ namespace USBPort
             if (sbBuf.ToLower().IndexOf("error") >= 0)
                 throw new USBException("USB Respond Error");
             //складывавает имя пульта
-            v = sbBuf.ToLower().IndexOf("pult_name=") + 10;
-            string key = "PM_Pult#" + sbBuf.Substring(v, 4);
+            v = sbBuf.ToLower().IndexOf("pult_name=");
+            if (v < 0)
+                throw new USBException("USB Respond Error");
+            string key = "PM_Pult#" + sbBuf.Substring(v + 10, 4);
 
             return key;
         }

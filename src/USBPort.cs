@@ -49,6 +49,7 @@ namespace USBPort
             fn = fn.Substring(fn.LastIndexOf('\\') + 1);
             RegistryKey kn = GetSubKey(keyTE, fn);
             string desc = kn != null ? (string)kn.GetValue("DisplayName") : null;
+            if (kn != null) kn.Close();
             // A port with no DisplayName gets "", so GetDescript cannot tell it apart from an
             // unknown port.
             m_PortNames[s] = desc ?? "";
@@ -66,10 +67,13 @@ namespace USBPort
           OurPorts[i++] = s;
         }
       }
+      if (keyTU != null) keyTU.Close();
+      if (keyTE != null) keyTE.Close();
     }
 
 
     public static string GetDescript(string nm) {
+      if (AllPorts == null) detectPorts();
       if (!m_PortNames.ContainsKey(nm))
         return "";
 
@@ -89,7 +93,10 @@ namespace USBPort
       string[] ms = st.Split(chs);
       RegistryKey key = bk;
       foreach (string m in ms) {
-        key = key.OpenSubKey(m);
+        RegistryKey sub = key.OpenSubKey(m);
+        // Intermediate keys are closed; the caller closes the key returned.
+        if (key != bk) key.Close();
+        key = sub;
         if (key == null) return null;
       }
       return key;
@@ -124,6 +131,9 @@ namespace USBPort
     public static string GetFirstPort() {
       string[] opts = GetPorts();
 
+      // No serial port is registered.
+      if (opts == null)
+        return null;
       if (opts.Length > 0)
         return opts[0];
 

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace USBPort.Tests
@@ -148,14 +150,14 @@ namespace USBPort.Tests
             int cps;
             long dose;
             uint battery;
-            usb.CalibratePager(Device.Dev77);
+            usb.CalibratePager(Device.DevAD57);
             try
             {
-                Assert.Equal(255, usb.GetMesure(Device.Dev77, out cps, out dose, out battery));
+                Assert.Equal(255, usb.GetMesure(Device.DevAD57, out cps, out dose, out battery));
             }
             finally
             {
-                usb.SetMode(Device.Dev77, 0);
+                usb.SetMode(Device.DevAD57, 0);
             }
         }
 
@@ -184,7 +186,17 @@ namespace USBPort.Tests
         {
             CUSBPort usb = dev.Open();
             double sigma;
-            Assert.True(usb.SetSigma(Device.Dev51, 2.57f));
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            // A culture whose decimal separator is a comma: the value still goes out as 2.57.
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("ru-RU");
+            try
+            {
+                Assert.True(usb.SetSigma(Device.Dev51, 2.57f));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
             Assert.True(usb.GetSigma(Device.Dev51, out sigma));
             Assert.Equal(2.57, sigma);
         }
@@ -217,8 +229,8 @@ namespace USBPort.Tests
         public void DeleteHistoryEmptiesTheHistory()
         {
             CUSBPort usb = dev.Open();
-            Assert.True(usb.DeleteHistory(Device.Dev77));
-            Assert.Empty(History(usb, Device.Dev77, true));
+            Assert.True(usb.DeleteHistory(Device.DevAD57));
+            Assert.Empty(History(usb, Device.DevAD57, true));
         }
 
         [Fact]
@@ -240,7 +252,7 @@ namespace USBPort.Tests
             Assert.Equal(new object[] { 12, 14L, 95u }, new object[] { cps, dose, battery });
             Assert.Equal(1, usb.GetMesure(Device.Dev51, out cps, out dose, out battery));
             Assert.Equal(new object[] { 7, 25L, 80u }, new object[] { cps, dose, battery });
-            Assert.Equal(2, usb.GetMesure(Device.Dev77, out cps, out dose, out battery));
+            Assert.Equal(2, usb.GetMesure(Device.DevAD57, out cps, out dose, out battery));
         }
 
         [Fact]

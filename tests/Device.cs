@@ -15,7 +15,7 @@ namespace USBPort.Tests
     /// </summary>
     public sealed class Device : IDisposable
     {
-        public const string Dev34 = "MONITOR#000000034", Dev77 = "MONITOR#000000077", Dev51 = "MONITOR#000000051";
+        public const string Dev34 = "MONITOR#000000034", DevAD57 = "MONITOR#00000AD57", Dev51 = "MONITOR#000000051";
         const string SerialComm = @"HARDWARE\DEVICEMAP\SERIALCOMM";
         public readonly List<string> Ports = new List<string>();
         readonly List<string> requests = new List<string>();
@@ -50,14 +50,9 @@ namespace USBPort.Tests
             get { lock (requests) return requests[requests.Count - 1]; }
         }
 
-        /// <summary>
-        /// A new instance on the ports. The port list is static and an instance's finalizer closes
-        /// it, so the instances of earlier tests are finalized first, as a program keeps one.
-        /// </summary>
+        /// <summary>A new instance on the ports.</summary>
         public CUSBPort Open(string ports)
         {
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             return CUSBPort.GetInstance(ports, 19200);
         }
 
@@ -67,7 +62,7 @@ namespace USBPort.Tests
             CUSBPort usb = Open(string.Join(";", Ports));
             usb.SetPultByPager(new Dictionary<string, string>
             {
-                { Dev34, "PM_Pult#0001" }, { Dev77, "PM_Pult#0001" }, { Dev51, "PM_Pult#0002" }
+                { Dev34, "PM_Pult#0001" }, { DevAD57, "PM_Pult#0001" }, { Dev51, "PM_Pult#0002" }
             });
             return usb;
         }

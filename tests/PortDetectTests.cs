@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Reflection;
+using Microsoft.Win32;
 using Xunit;
 
 namespace USBPort.Tests
@@ -43,6 +44,30 @@ namespace USBPort.Tests
             {
                 ours.SetValue(null, found);
             }
+        }
+
+        [Fact]
+        public void NoSerialPortsGiveNoFirstPortAndNoConsoles()
+        {
+            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DEVICEMAP\SERIALCOMM", true))
+            {
+                var values = k.GetValueNames().ToDictionary(n => n, n => k.GetValue(n));
+                foreach (string n in values.Keys)
+                    k.DeleteValue(n);
+                foreach (string field in new[] { "AllPorts", "OurPorts" })
+                    typeof(PortDetect).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                try
+                {
+                    Assert.Null(PortDetect.GetFirstPort());
+                    Assert.Empty(CUSBPort.GetInstance("", 19200).GetPults());
+                }
+                finally
+                {
+                    foreach (var v in values)
+                        k.SetValue(v.Key, v.Value);
+                }
+            }
+            Assert.NotEmpty(PortDetect.GetPorts());
         }
 
         [Fact]

@@ -194,8 +194,7 @@ namespace PultStub
             }
         }
 
-        // Ends a reply body with "CRC=" and its CRC. Bodies end in a space, except history blocks:
-        // GetHistory would read a delimiter before "CRC=" as one more word.
+        // Ends a reply body, which ends in a space, with "CRC=" and its CRC.
         static string Sign(string body)
         {
             body += "CRC=";
@@ -221,7 +220,7 @@ namespace PultStub
             if (m == null || !p.RequestOn)
                 return null;
             if (lc == "read_history")
-                return Sign(head + "MODE=READ_HISTORY " + HistoryBlock(m));
+                return Sign(head + "MODE=READ_HISTORY " + HistoryBlock(m) + " .: ");
             return Sign(head + "MODE=" + MonitorCommand(m, cmd, lc) + " ");
         }
 
@@ -290,27 +289,27 @@ namespace PultStub
             if (m.Mode == "calibr")
                 return "CALIBR N=" + m.Ratio.ToString("X4");
             string alarm = m.Alarm == "G" ? " ALARM_G" : m.Alarm == "N" ? " ALARM_N" : "";
-            return string.Format(Inv, "INFO{0} BDG={1}CPS~{2:D2}, DER={3}{4}~{5:D2}%", alarm,
+            return string.Format(Inv, "INFO{0} BDG={1} CPS~{2:D2} DER={3}{4}~{5:D2}%", alarm,
                 m.Number.Substring(m.Number.Length - 4), m.Ratio, m.Dose, m.Unit, m.Battery);
         }
 
-        // The history as 16-bit hex words, low byte first, seven to a block so that no record word
-        // stands where GetHistory looks for the end (every eighth word). The end is a block of
-        // eight zero words; the next read starts again at block 0.
+        // The history as 16-bit hex words, low byte first, each after " .", seven to a block so
+        // that no record word stands where GetHistory looks for the end (every eighth word). The
+        // end is a block of eight zero words; the next read starts again at block 0.
         static string HistoryBlock(Monitor m)
         {
             int block = m.NextBlock, first = block * 7;
-            StringBuilder sb = new StringBuilder("BLK=" + block.ToString("X"));
+            StringBuilder sb = new StringBuilder("BLK=" + block.ToString("X4"));
             if (first * 2 >= m.History.Count)
             {
                 m.NextBlock = 0;
                 for (int i = 0; i < 8; i++)
-                    sb.Append(" 0000");
+                    sb.Append(" .0000");
                 return sb.ToString();
             }
             m.NextBlock++;
             for (int w = first; w < first + 7 && w * 2 < m.History.Count; w++)
-                sb.Append(' ').Append((m.History[w * 2] | m.History[w * 2 + 1] << 8).ToString("X4"));
+                sb.Append(" .").Append((m.History[w * 2] | m.History[w * 2 + 1] << 8).ToString("X4"));
             return sb.ToString();
         }
     }
