@@ -26,28 +26,28 @@ namespace USBPort
     static private Hashtable m_PortNames;
 
     static void detectPorts() {
-      System.Collections.ArrayList akk1 = new System.Collections.ArrayList();
-      System.Collections.ArrayList akk2 = new System.Collections.ArrayList();
+      System.Collections.ArrayList allNames = new System.Collections.ArrayList();
+      System.Collections.ArrayList ourNames = new System.Collections.ArrayList();
 
       m_PortNames = new Hashtable();
-      RegistryKey keyTU = GetSubKey(Registry.LocalMachine, "HARDWARE/DEVICEMAP/SERIALCOMM");
-      RegistryKey keyTE = GetSubKey(Registry.LocalMachine, "SYSTEM/CurrentControlSet/Services");
+      RegistryKey keySerialComm = GetSubKey(Registry.LocalMachine, "HARDWARE/DEVICEMAP/SERIALCOMM");
+      RegistryKey keyServices = GetSubKey(Registry.LocalMachine, "SYSTEM/CurrentControlSet/Services");
 
-      if (keyTU != null && keyTU.ValueCount > 0) {
-        String[] valueNames = keyTU.GetValueNames();
+      if (keySerialComm != null && keySerialComm.ValueCount > 0) {
+        String[] valueNames = keySerialComm.GetValueNames();
         foreach (String valueName in valueNames) {
-          String s = (string)keyTU.GetValue(valueName);
-          akk1.Add(s);
+          String s = (string)keySerialComm.GetValue(valueName);
+          allNames.Add(s);
           // The driver is matched on the value name (the device path), while the value data is the
           // port name such as "COM3" that gets stored.
-          if (valueName.Contains("slabser") || valueName.Contains("Silabser")) akk2.Add(s);
-          if (keyTE != null) {
+          if (valueName.Contains("slabser") || valueName.Contains("Silabser")) ourNames.Add(s);
+          if (keyServices != null) {
             // Value names here are device paths, e.g. "\Device\Silabser0": trailing digits are
             // trimmed and the last path segment kept, giving "Silabser", the service whose key
             // holds the driver's DisplayName.
             string fn = valueName.TrimEnd("0123456789".ToCharArray());
             fn = fn.Substring(fn.LastIndexOf('\\') + 1);
-            RegistryKey kn = GetSubKey(keyTE, fn);
+            RegistryKey kn = GetSubKey(keyServices, fn);
             string desc = kn != null ? (string)kn.GetValue("DisplayName") : null;
             if (kn != null) kn.Close();
             // A port with no DisplayName gets "", so GetDescript cannot tell it apart from an
@@ -56,19 +56,19 @@ namespace USBPort
           }
         }
 
-        AllPorts = new string[akk1.Count];
-        OurPorts = new string[akk2.Count];
+        AllPorts = new string[allNames.Count];
+        OurPorts = new string[ourNames.Count];
         int i = 0;
-        foreach (string s in akk1) {
+        foreach (string s in allNames) {
           AllPorts[i++] = s;
         }
         i = 0;
-        foreach (string s in akk2) {
+        foreach (string s in ourNames) {
           OurPorts[i++] = s;
         }
       }
-      if (keyTU != null) keyTU.Close();
-      if (keyTE != null) keyTE.Close();
+      if (keySerialComm != null) keySerialComm.Close();
+      if (keyServices != null) keyServices.Close();
     }
 
 
