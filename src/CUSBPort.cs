@@ -289,7 +289,7 @@ namespace USBPort
         {
              ushort CRC = 0xFFFF;
             int i = 0;
-            ushort tmp = 0x8408;
+            ushort poly = 0x8408;
             while (i < Len)
             {
                 CRC ^= Data[i];
@@ -302,7 +302,7 @@ namespace USBPort
                     else
                     {
                         CRC >>= 1;
-                        CRC ^= tmp;
+                        CRC ^= poly;
                     }
                 }
                 i++;
@@ -853,7 +853,7 @@ namespace USBPort
                 uint i;
                 //Проверка номера блока истории
                 if (iWords > 0)
-                    if ((uint)(uint.Parse(words[0], NumberStyles.AllowHexSpecifier)) != iCurNumber++)
+                    if (uint.Parse(words[0], NumberStyles.AllowHexSpecifier) != iCurNumber++)
                         break;
                 // Декодируем историю
                 for (int j = 1; j < iWords; j++)
@@ -861,7 +861,7 @@ namespace USBPort
                     try
                     {
                         // Words that are not hex count as 0.
-                        i = (uint)uint.Parse(words[j], NumberStyles.AllowHexSpecifier);
+                        i = uint.Parse(words[j], NumberStyles.AllowHexSpecifier);
                     }
                     catch (Exception)
                     {
@@ -977,7 +977,7 @@ namespace USBPort
         {
             int k;
             byte[] bb = new byte[4];
-            bb[2] = bb[3] = (byte)0;
+            bb[2] = bb[3] = 0;
             int n = ArrHist.Count / 8;
             for (k = 0; k < n; k++)
             {
